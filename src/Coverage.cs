@@ -861,6 +861,51 @@ namespace DroneCoverage
 			catch (Exception e) { if (Log != null) Log.LogError("Upgrade techs not added: " + e); Tiers = new TechProto[0]; }
 		}
 
+		/// <summary>Makes one upgrade tech per stage range of TierRanges and adds them to the game's techs</summary>
+		static void Build()
+		{
+			TechProto[] techs = LDB.techs.dataArray;
+			Layout(techs, out float x0, out float dx, out float y0);
+			List<int[]> ranges = TierRanges();
+			int mechaDrones = MechaDroneTech();
+			Sprite icon = LoadIcon("DroneCoverage.icon.png");
+			TechProto[] tiers = new TechProto[ranges.Count];
+			for (int i = 0; i < tiers.Length; i++)
+			{
+				// Ids run from Base+1, the ones ResetResearch clears; the planet-wide last tier gets
+				// its own name and conclusion.
+				TechProto t = new TechProto();
+				t.ID = Base + 1 + i;
+				t.Level = ranges[i][0];
+				t.MaxLevel = ranges[i][1];
+				bool last = t.MaxLevel >= MaxStage;
+				t.Name = last ? LastName : Name;
+				t.Desc = Desc;
+				t.Conclusion = last ? LastConclusion : Conclusion;
+				// The first tier follows the mecha drone tech where there is one, every other tier
+				// the tier before.
+				t.PreTechs = i > 0 ? new[] { Base + i } : (mechaDrones > 0 ? new[] { mechaDrones } : new int[0]);
+				// Costs the first Cubes(Level) matrix cubes, items 6001 upwards, and the hash of a
+				// level grows with the stage. Example: stages 3 and 4 take two kinds of cubes.
+				int cubes = Cubes(t.Level);
+				t.Items = new int[cubes];
+				t.ItemPoints = new int[cubes];
+				for (int c = 0; c < cubes; c++) { t.Items[c] = 6001 + c; t.ItemPoints[c] = 1; }
+				t.HashNeeded = 36000L;
+				// Tier i stands at (x0 + i·dx, y0) on page 1, in the row above the other techs.
+				t.page = 1;
+				t.Position = new Vector2(x0 + i * dx, y0);
+				t.iconSprite = icon;
+				tiers[i] = t;
+			}
+			TechProto[] all = new TechProto[techs.Length + tiers.Length];
+			Array.Copy(techs, all, techs.Length);
+			Array.Copy(tiers, 0, all, techs.Length, tiers.Length);
+			LDB.techs.dataArray = all;
+			// Filled last, so a failure above leaves Tiers for Register to set.
+			Tiers = tiers;
+		}
+
 		/// <summary>The lowest id of a tech with unlock function 1, zero if there is none</summary>
 		static int MechaDroneTech()
 		{
