@@ -885,8 +885,9 @@ namespace DroneCoverage
 				// The first tier follows the mecha drone tech where there is one, every other tier
 				// the tier before.
 				t.PreTechs = i > 0 ? new[] { Base + i } : (mechaDrones > 0 ? new[] { mechaDrones } : new int[0]);
-				// Costs the first Cubes(Level) matrix cubes, items 6001 upwards, and the hash of a
-				// level grows with the stage. Example: stages 3 and 4 take two kinds of cubes.
+				// Costs the first Cubes(Level) matrix cubes, items 6001 upwards; HashNeeded is the
+				// hash of one level, which GetHashNeeded scales up with the level. Example: stages 3
+				// and 4 take two kinds of cubes.
 				int cubes = Cubes(t.Level);
 				t.Items = new int[cubes];
 				t.ItemPoints = new int[cubes];

@@ -52,7 +52,7 @@ namespace UnityEngine
 		public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
 	}
 
-	public enum TextureFormat { RGBA32 = 4 }
+	public enum TextureFormat { RGBA32 }
 
 	/// <summary>A texture that only knows its size; nothing is drawn here.</summary>
 	public class Texture2D

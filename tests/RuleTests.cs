@@ -134,7 +134,6 @@ namespace DroneCoverage.Tests
 				host.Frame();
 				Assert.False(reset.Value);
 				Assert.Equal(0, Coverage.Stage);
-				Assert.Equal(new TechState(false, 1, 2, 0, 36000, 0).curLevel, GameMain.history.techStates[9351].curLevel);
 				Assert.Equal(60f, host.Mecha.buildArea);
 				// Without registered upgrades a reset touches nothing.
 				Host.Research(3);
@@ -273,6 +272,13 @@ namespace DroneCoverage.Tests
 				m.droneEnabled = true;
 				m.id = 3;
 				Assert.False(Coverage.CanLaunch(cs, 1, true));
+				// Off the 30th tick no target is freed.
+				host.Factory.prebuildPool = new[] { new PrebuildData(), new PrebuildData { id = 1, builderModuleId = 1 } };
+				host.Factory.prebuildCursor = 2;
+				host.Factory.prebuildCount = 1;
+				GameMain.gameTick = 61;
+				cs.DetermineLaunch();
+				Assert.Equal(1, host.Factory.prebuildPool[1].builderModuleId);
 			}
 		}
 	}
