@@ -44,11 +44,11 @@ namespace BepInEx.Logging
 	/// <summary>Writes each message to the console with its level and source.</summary>
 	public class ManualLogSource
 	{
-		public string SourceName { get; }
-		public ManualLogSource(string sourceName) { SourceName = sourceName; }
-		public void LogInfo(object data) => Console.WriteLine("[Info   :" + SourceName + "] " + data);
-		public void LogWarning(object data) => Console.WriteLine("[Warning:" + SourceName + "] " + data);
-		public void LogError(object data) => Console.WriteLine("[Error  :" + SourceName + "] " + data);
+		readonly string source;
+		public ManualLogSource(string sourceName) { source = sourceName; }
+		public void LogInfo(object data) => Console.WriteLine("[Info   :" + source + "] " + data);
+		public void LogWarning(object data) => Console.WriteLine("[Warning:" + source + "] " + data);
+		public void LogError(object data) => Console.WriteLine("[Error  :" + source + "] " + data);
 	}
 }
 
@@ -119,7 +119,6 @@ namespace BepInEx.Configuration
 				{
 					if (entry.Section != section) continue;
 					foreach (string line in entry.Description.Description.Split('\n')) text.Append("## ").Append(line).Append('\n');
-					if (entry.Description.AcceptableValues != null) text.Append("# ").Append(entry.Description.AcceptableValues).Append('\n');
 					text.Append(entry.Key).Append(" = ").Append(entry.GetText()).Append("\n\n");
 				}
 			}
@@ -143,11 +142,9 @@ namespace BepInEx.Configuration
 	/// <summary>Keeps a value between a minimum and a maximum.</summary>
 	public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
 	{
-		public T MinValue { get; }
-		public T MaxValue { get; }
-		public AcceptableValueRange(T minValue, T maxValue) { MinValue = minValue; MaxValue = maxValue; }
-		public override object Clamp(object value) => MinValue.CompareTo(value) > 0 ? MinValue : (MaxValue.CompareTo(value) < 0 ? MaxValue : value);
-		public override string ToString() => "Acceptable value range: From " + MinValue + " to " + MaxValue;
+		readonly T min, max;
+		public AcceptableValueRange(T minValue, T maxValue) { min = minValue; max = maxValue; }
+		public override object Clamp(object value) => min.CompareTo(value) > 0 ? min : (max.CompareTo(value) < 0 ? max : value);
 	}
 
 	public abstract class ConfigEntryBase

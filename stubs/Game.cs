@@ -181,19 +181,10 @@ public class ConstructionSystem
 	public ObjectPool<ConstructionModuleComponent> constructionModules;
 	public DataPool<ConstructStat> constructStats;
 
-	/// <summary>Launches the builder drone of every prebuild that has its items and a module with an idle drone.</summary>
+	/// <summary>Called every tick; the game picks here which modules send drones to which targets.</summary>
 	[MethodImpl(MethodImplOptions.NoInlining)]
 	public void DetermineLaunch()
 	{
-		for (int i = 1; i < factory.prebuildCursor; i++)
-		{
-			ref PrebuildData p = ref factory.prebuildPool[i];
-			if (p.id != i || p.builderModuleId <= 0 || p.builderLaunched || p.itemRequired > 0) continue;
-			ConstructionModuleComponent m = constructionModules.buffer[p.builderModuleId];
-			if (m.droneIdleCount <= 0) continue;
-			m.droneIdleCount--;
-			p.builderLaunched = true;
-		}
 	}
 
 	/// <summary>Whether the mecha's drones reach the nearest repair and build targets, from their squared distances:

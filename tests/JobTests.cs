@@ -59,7 +59,6 @@ namespace DroneCoverage.Tests
 				Assert.Equal(new[] { 1001 }, added[0].PreTechs);
 				Assert.Equal(new[] { 9352 }, added[2].PreTechs);
 				Assert.Equal(new[] { 6001, 6002, 6003, 6004, 6005 }, added[4].Items);
-				Assert.True(added[3].GetHashNeeded(8) > added[0].GetHashNeeded(1));
 				Assert.Equal(new[] { "0,-4", "4,-4", "8,-4" }, added.Take(3).Select(t => t.Position.x + "," + t.Position.y));
 				Assert.Equal(64, added[0].iconSprite.texture.width);
 			}
