@@ -8,7 +8,7 @@ using System.Reflection;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
-namespace DroneCoverage
+namespace DroneCoverage.V1_0_0
 {
     /// <summary>
     /// Research steps that widen the area the construction and repair drones of the mecha and of
@@ -358,6 +358,16 @@ namespace DroneCoverage
             // a failure leaves an empty registry, so it is not tried again this session
             try { Build (); }
             catch (Exception ex) { Log?.LogError ("Upgrade techs not added: " + ex); Tiers = new TechProto[0]; }
+        }
+
+        /// <summary>
+        /// Both versions add the same techs, Base + 1 and up, so they are built once, by the current
+        /// version's Coverage, and its steps are taken over here.
+        /// </summary>
+        static void Build ()
+        {
+            if (DroneCoverage.Coverage.Tiers == null) DroneCoverage.Coverage.Build ();
+            Tiers = DroneCoverage.Coverage.Tiers;
         }
 
         static int MechaDroneTech ()

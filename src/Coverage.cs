@@ -862,7 +862,7 @@ namespace DroneCoverage
 		}
 
 		/// <summary>Makes one upgrade tech per stage range of TierRanges and adds them to the game's techs</summary>
-		static void Build()
+		internal static void Build()
 		{
 			TechProto[] techs = LDB.techs.dataArray;
 			Layout(techs, out float x0, out float dx, out float y0);

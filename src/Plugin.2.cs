@@ -4,7 +4,7 @@ using HarmonyLib;
 using System;
 using System.IO;
 
-namespace DroneCoverage
+namespace DroneCoverage.V1_0_0
 {
     [BepInPlugin(Guid, "BUG_DroneCoverage", "1.0.0")]
     public class Plugin : BaseUnityPlugin

@@ -144,7 +144,7 @@ public class DataPool<T>
 
 public class PlanetFactory
 {
-	public int index;
+	public int index, planetId;
 	public PlanetData planet;
 	public ConstructionSystem constructionSystem;
 	public DefenseSystem defenseSystem;
