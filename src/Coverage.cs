@@ -678,7 +678,7 @@ namespace DroneCoverage
 			BattleBaseComponent[] bases = factory.defenseSystem == null || factory.defenseSystem.battleBases == null ? null : factory.defenseSystem.battleBases.buffer;
 			if (bases == null || module.battleBaseId <= 0 || module.battleBaseId >= bases.Length) return false;
 			BattleBaseComponent b = bases[module.battleBaseId];
-			return b != null && b.id == module.battleBaseId && (double)b.energy >= Configs.freeMode.droneEjectEnergy;
+			return b != null && b.id == module.battleBaseId && b.energy >= Configs.freeMode.droneEjectEnergy;
 		}
 
 		/// <summary>Whether this module can send a drone now: enabled for the job, with an idle drone, and a battlefield analysis base with the energy to launch it.</summary>
@@ -823,8 +823,7 @@ namespace DroneCoverage
 		internal static void SyncEnergyScale()
 		{
 			// Example: a setting of 1.5 caches 1, and -0.2 caches 0.
-			float value = MechaEnergy == null ? 1f : Mathf.Clamp01(MechaEnergy.Value);
-			cachedEnergyScale = value;
+			cachedEnergyScale = MechaEnergy == null ? 1f : Mathf.Clamp01(MechaEnergy.Value);
 		}
 		/// <summary>
 		/// volatile, so drone updates on other threads read the latest cached value.

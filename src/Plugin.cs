@@ -31,7 +31,7 @@ namespace DroneCoverage
         static float nextCfgCheck;
 
         ConfigEntry<bool> reset;
-        System.DateTime cfgTime;
+        DateTime cfgTime;
         Harmony harmony;
 
         void Awake()

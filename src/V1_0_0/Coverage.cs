@@ -3,7 +3,6 @@ using HarmonyLib;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
-using System.IO;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -61,10 +60,10 @@ namespace DroneCoverage.V1_0_0
         {
             // The timestamp is in Stopwatch ticks. The interval compares against seconds times
             // Stopwatch.Frequency.
-            var now = System.Diagnostics.Stopwatch.GetTimestamp ();
+            var now = Stopwatch.GetTimestamp ();
             lock (lastDiag) {
                 if (lastDiag.TryGetValue (key, out var ts) &&
-                    now - ts < seconds * System.Diagnostics.Stopwatch.Frequency) return;
+                    now - ts < seconds * Stopwatch.Frequency) return;
                 lastDiag[key] = now;
             }
             Diag (msg);
@@ -305,7 +304,7 @@ namespace DroneCoverage.V1_0_0
             // Only the outermost search logs, and only when AllBuckets widened it.
             if (--searching != 0 || !searchWide) return;
 
-            var ms = (Stopwatch.GetTimestamp () - searchStart) * 1000.0 / System.Diagnostics.Stopwatch.Frequency;
+            var ms = (Stopwatch.GetTimestamp () - searchStart) * 1000.0 / Stopwatch.Frequency;
             DiagEvery ("wide-" + __originalMethod?.Name + (__instance.entityId == 0 ? "-mecha" : "-base"), MaxStage,
                 "wide " + __originalMethod?.Name + " by " + (__instance.entityId == 0 ? "mecha" : "base entity " + __instance.entityId) + " took " + ms.ToString ("0.00") + " ms");
         }
@@ -332,7 +331,7 @@ namespace DroneCoverage.V1_0_0
         /// </summary>
         public static bool NeedsAll (Vector3 center, float areaRadius)
         {
-            float step = (float)HashSystem.cellSize;
+            float step = HashSystem.cellSize;
             // The cell indices are clamped to 0..99 on each axis, a 100×100×100 grid offset by
             // 270.
             int hx = Mathf.Clamp ((int)((center.x + 270f) / step), 0, 99);
@@ -419,7 +418,7 @@ namespace DroneCoverage.V1_0_0
             }
             return Mode (gaps, fallback);
         }
-        static float Mode (System.Collections.Generic.IEnumerable<float> values, float fallback)
+        static float Mode (IEnumerable<float> values, float fallback)
         {
             var count = new Dictionary<float, int> ();
             float best = fallback;

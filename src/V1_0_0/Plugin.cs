@@ -19,7 +19,7 @@ namespace DroneCoverage.V1_0_0
         static int frame;
 
         ConfigEntry<bool> reset;
-        System.DateTime cfgTime;
+        DateTime cfgTime;
 
         void Awake ()
         {
@@ -35,10 +35,10 @@ namespace DroneCoverage.V1_0_0
         }
 
         // The config file is watched so a change made while the game runs is re-read.
-        System.DateTime CfgTime ()
+        DateTime CfgTime ()
         {
             try { return File.GetLastWriteTimeUtc (Config.ConfigFilePath); }
-            catch { return default (System.DateTime); }
+            catch { return default (DateTime); }
         }
 
         void Update ()
