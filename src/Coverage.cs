@@ -661,9 +661,9 @@ namespace DroneCoverage
 			int col = Mathf.Clamp((int)((center.x + 270f) / size), 0, 99);
 			int row = Mathf.Clamp((int)((center.y + 270f) / size), 0, 99);
 			// Cells are numbered z·10000 + y·100 + x.
-			int bucket = Mathf.Clamp((int)((center.z + 270f) / size), 0, 99) * 10000 + row * 100 + col;
+			int cell = Mathf.Clamp((int)((center.z + 270f) / size), 0, 99) * 10000 + row * 100 + col;
 			// Each cell owns 32 consecutive bucketMap entries, and entry 31 of the block is read.
-			int global = (bucket << 5) + 31;
+			int global = (cell << 5) + 31;
 			// Goes over every bucket when the index lies past the end of the map or that entry's
 			// dist is within the radius.
 			return global >= map.Length || map[global].dist <= areaRadius;
@@ -709,8 +709,8 @@ namespace DroneCoverage
 			if (factory == null) return;
 			// every 30 ticks, offset by the planet so the planets take turns
 			if ((GameMain.gameTick + factory.index) % 30 != 0) return;
-			int built = factory.prebuildCount;
-			if (built > 0)
+			int live = factory.prebuildCount;
+			if (live > 0)
 			{
 				PrebuildData[] pool = factory.prebuildPool;
 				int n = Math.Min(factory.prebuildCursor, pool.Length), seen = 0;
@@ -724,7 +724,7 @@ namespace DroneCoverage
 					// A prebuild with all its items, no drone launched yet and a module that
 					// cannot launch loses its module id and its value.
 					if (p.builderModuleId > 0 && !p.builderLaunched && p.itemRequired == 0 && !CanLaunch(__instance, p.builderModuleId, true)) { p.builderModuleId = 0; p.builderValue = 0f; }
-					if (seen >= built) break;
+					if (seen >= live) break;
 				}
 			}
 			DataPool<ConstructStat> stats = __instance.constructStats;
@@ -786,7 +786,7 @@ namespace DroneCoverage
 		/// <summary>UpdateDrones caps the mecha's repair and build reach with the squared constants of 120 m and 10000 m;
 		/// each is replaced by a call that uses the mecha's raised range, if it appears exactly once.</summary>
 		[HarmonyTranspiler, HarmonyPatch(typeof(ConstructionSystem), "UpdateDrones")]
-		static IEnumerable<CodeInstruction> MechaRepairReach(IEnumerable<CodeInstruction> instructions)
+		static IEnumerable<CodeInstruction> MechaDroneReach(IEnumerable<CodeInstruction> instructions)
 		{
 			List<CodeInstruction> code = new List<CodeInstruction>(instructions);
 			int repairCut = -1, buildCut = -1, repairCuts = 0, buildCuts = 0;

@@ -217,13 +217,13 @@ namespace DroneCoverage.V1_0_0
             if (data?.factories == null) return;
 
             // battlefield analysis bases
-            int total = 0, then = 0;
+            int total = 0, updated = 0;
             for (int i = 0; i < data.factoryCount; i++) {
-                var module = data.factories[i]?.constructionSystem?.constructionModules;
-                if (module?.buffer == null) continue;
+                var modules = data.factories[i]?.constructionSystem?.constructionModules;
+                if (modules?.buffer == null) continue;
                 // pool slots below the cursor; freed slots are skipped
-                for (int j = 1; j < module.cursor; j++) {
-                    var m = module.buffer[j];
+                for (int j = 1; j < modules.cursor; j++) {
+                    var m = modules.buffer[j];
                     if (m == null || m.id != j || m.entityId <= 0) continue;
                     total++;
                     float value = Raise (m, m.baseBuildRange, stage, "base module " + data.factories[i].planetId + "/" + j);
@@ -232,10 +232,10 @@ namespace DroneCoverage.V1_0_0
                     m.baseBuildRange = value;
                     // rebuilt with the new range
                     m.prebuildDistribution = null;
-                    then++;
+                    updated++;
                 }
             }
-            if (then > 0) Diag ("battle bases: " + then + " of " + total + " modules updated");
+            if (updated > 0) Diag ("battle bases: " + updated + " of " + total + " modules updated");
         }
 
         [HarmonyPrefix, HarmonyPatch (typeof (Mecha), nameof (Mecha.Export))]
@@ -305,7 +305,7 @@ namespace DroneCoverage.V1_0_0
             if (--searching != 0 || !searchWide) return;
 
             var ms = (Stopwatch.GetTimestamp () - searchStart) * 1000.0 / Stopwatch.Frequency;
-            DiagEvery ("wide-" + __originalMethod?.Name + (__instance.entityId == 0 ? "-mecha" : "-base"), MaxStage,
+            DiagEvery ("wide-" + __originalMethod?.Name + (__instance.entityId == 0 ? "-mecha" : "-base"), 10,
                 "wide " + __originalMethod?.Name + " by " + (__instance.entityId == 0 ? "mecha" : "base entity " + __instance.entityId) + " took " + ms.ToString ("0.00") + " ms");
         }
 
@@ -322,7 +322,7 @@ namespace DroneCoverage.V1_0_0
             for (int i = 0; i < count; i++) active[i] = i;
             __instance.activeBucketsCount = count;
             searchWide = true;
-            DiagEvery ("allbuckets", MaxStage, "range " + areaRadius + " m is past the 32 nearest hash buckets, walking all " + count + " buckets");
+            DiagEvery ("allbuckets", 10, "range " + areaRadius + " m is past the 32 nearest hash buckets, walking all " + count + " buckets");
             return false;
         }
         /// <summary>
